@@ -132,6 +132,12 @@ namespace RALLADEX
         /// </summary>
         public void HandleStatusChange(object sender, statusEventArgs e)
         {
+            // The collector thread raises this; the controls are changed on the window's thread.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new StatusUpdate(this.HandleStatusChange), sender, e);
+                return;
+            }
             this.SetupConfigTab();
         }
 
@@ -603,6 +609,12 @@ namespace RALLADEX
 
         public void UpdateLog(string msg)
         {
+            // Worker threads log too; the list is changed on the window's thread.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new pl_logger.EventClient(this.UpdateLog), msg);
+                return;
+            }
             // New messages are shown only while "Log Enabled" is checked. Messages that arrive
             // while it is off are not added to the list later.
             if (this.LogEnabled.Checked)
