@@ -53,7 +53,8 @@ namespace RALLADEX.Tests
 
         public static object Get(string name, string subkey = "")
         {
-            return Registry.LocalMachine.OpenSubKey(Key + subkey).GetValue(name);
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(Key + subkey);
+            return (key == null) ? null : key.GetValue(name);
         }
 
         public static void Until(Func<bool> condition, int seconds)
