@@ -63,7 +63,15 @@ namespace RALLADEX.Tests
         {
             while (true)
             {
-                TcpClient client = monitor.AcceptTcpClient();
+                TcpClient client;
+                try
+                {
+                    client = monitor.AcceptTcpClient();
+                }
+                catch (SocketException)
+                {
+                    return;
+                }
                 connection = client;
                 connections++;
                 try
