@@ -141,10 +141,9 @@ namespace RALLADEX
                 f = new fake_db( ref last_update, ref m_kwtdy );
                 daily_totals.Add( f );
                 days++;
-                // The new day starts from this reading's delta rather than zero, and today's peak
-                // is reset to match it.
-                m_kwtdy = delta;
-                m_kwpeaktdy = m_kwtdy;
+                // The new day starts from zero, and today's peak is reset to this reading's delta.
+                m_kwtdy = 0.0;
+                m_kwpeaktdy = delta;
             }
             // Only the month number is compared, so the same month in a different year does not
             // roll over.
@@ -152,8 +151,8 @@ namespace RALLADEX
             {
                 f = new fake_db( ref last_update, ref m_kwmtd );
                 monthly_totals.Add( f );
-                m_kwmtd = delta;
-                m_kwpeakmtd = m_kwmtd;
+                m_kwmtd = 0.0;
+                m_kwpeakmtd = delta;
             }
 
             // Now calculate today's numbers

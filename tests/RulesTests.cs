@@ -55,6 +55,8 @@ namespace RALLADEX.Tests
                 .SetValue(c, DateTime.Now.AddMonths(-1).AddDays(-1));
             c.Add(54000, 20, 120, 12.5, 0.015, 1800);
 
+            Assert.Equal(0.0005, c.kwtdy, 9);
+            Assert.Equal(0.0005, c.kwmtd, 9);
             Assert.Equal(1.8, c.kwpeaktdy, 9);
             Assert.Equal(1.8, c.kwpeakmtd, 9);
             Assert.Equal(0.0015, c.kwavg, 9);
