@@ -568,7 +568,7 @@ namespace RALLADEX
                     // A reply needs at least 12 tab-separated fields, because index 11 is read.
                     // Shorter lines still replace brul_data, so the publishing below reads
                     // whatever fields arrived.
-                    if (counters.brul_data.Length > 6) {
+                    if (counters.brul_data.Length > 11) {
                         // Field layout: 0/1 watts, 2/3 kWh totals, 4 line voltage, 5/6 amps, 7/8
                         // per-channel counters, 11 shared value, passed to counters.Add for ch1
                         // and ch2.
