@@ -72,14 +72,14 @@ namespace RALLADEX
         }
 
         /// <summary>
-        /// FileName still holds the last chosen path after Cancel, so a cancelled dialog sets that
-        /// same file again. Only an empty path is skipped.
+        /// FileName still holds the last chosen path after Cancel, so only an OK with a path sets
+        /// the file.
         /// </summary>
         private void button3_Click(object sender, EventArgs e)
         {
-            this.datalogFileDialog.ShowDialog();
+            DialogResult result = this.datalogFileDialog.ShowDialog();
             string fileName = this.datalogFileDialog.FileName;
-            if (fileName != "")
+            if ((result == DialogResult.OK) && (fileName != ""))
             {
                 this.brultech_plugin.SetDataLogging(fileName);
                 this.dataLogFName.Text = fileName;
@@ -303,7 +303,7 @@ namespace RALLADEX
             this.radioButton1.UseVisualStyleBackColor = true;
             this.radioButton1.CheckedChanged += new EventHandler(this.radioButton1_CheckedChanged);
             this.intervalCB.FormattingEnabled = true;
-            object[] items = new object[] { "1 second", "2 seconds", "5 seconds", "10 seconds", "15 seconds", "30 seconds", "45 seconds", "60 seconds" };
+            object[] items = new object[] { "1 second", "2 seconds", "5 seconds", "10 seconds", "15 seconds", "30 seconds", "45 seconds", "60 seconds", "120 seconds" };
             this.intervalCB.Items.AddRange(items);
             this.intervalCB.Location = new Point(0x6c, 0xc1);
             this.intervalCB.Name = "intervalCB";
@@ -542,8 +542,6 @@ namespace RALLADEX
                     this.intervalCB.SelectedIndex = 7;
                     break;
 
-                // The interval list holds eight items (indices 0..7), so setting index 8 here
-                // throws ArgumentOutOfRangeException.
                 case 120:
                     this.intervalCB.SelectedIndex = 8;
                     break;
@@ -664,14 +662,14 @@ namespace RALLADEX
         }
 
         /// <summary>
-        /// As with the data-log dialog, Cancel leaves the earlier FileName in place, and the log is
-        /// saved there again.
+        /// As with the data-log dialog, Cancel leaves the earlier FileName in place, so the log is
+        /// saved only on OK.
         /// </summary>
         private void save_Click(object sender, EventArgs e)
         {
-            this.SaveFileDialog1.ShowDialog();
+            DialogResult result = this.SaveFileDialog1.ShowDialog();
             string fileName = this.SaveFileDialog1.FileName;
-            if (fileName != "")
+            if ((result == DialogResult.OK) && (fileName != ""))
             {
                 pl_logger.Save(fileName);
             }
@@ -682,8 +680,8 @@ namespace RALLADEX
         }
 
         /// <summary>
-        /// SelectedIndex maps to seconds in list order: 0..7 give 1, 2, 5, 10, 15, 30, 45 and 60.
-        /// Any other index, including -1 when nothing is selected, sends 1.
+        /// SelectedIndex maps to seconds in list order: 0..8 give 1, 2, 5, 10, 15, 30, 45, 60 and
+        /// 120. Any other index, including -1 when nothing is selected, sends 1.
         /// </summary>
         private void intervalCB_SelectionChangeCommitted(object sender, EventArgs e)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -80,9 +81,11 @@ namespace RALLADEX.Tests
         }
 
         [Fact]
-        public void Interval_list_stores_seconds()
+        public void Interval_list_shows_the_stored_interval_and_stores_seconds()
         {
+            ((plugin)plug).SetInterval(120);
             ComboBox list = Find<ComboBox>(Show(), "intervalCB");
+            Assert.Equal("120 seconds", list.SelectedItem);
             list.SelectedIndex = 6;
             typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(list, new object[] { EventArgs.Empty });
@@ -131,6 +134,21 @@ namespace RALLADEX.Tests
             Assert.Equal(3, pl_logger.Level);
 
             Find<TabControl>(form, "TabControl1").SelectedIndex = 1;
+            string file = Path.GetTempFileName();
+            ((brultechSettings)form).SaveFileDialog1.FileName = file;
+            Timer cancel = new Timer { Interval = 500 };
+            cancel.Tick += delegate {
+                foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    open.DialogResult = DialogResult.Cancel;
+                }
+            };
+            cancel.Start();
+            Find<Button>(form, "Save").PerformClick();
+            cancel.Stop();
+            Assert.Equal("", File.ReadAllText(file));
+            File.Delete(file);
+
             Find<Button>(form, "clear").PerformClick();
             Assert.Empty(pl_logger.Events);
             Assert.Equal(0, lines.Items.Count);
