@@ -158,14 +158,14 @@ namespace RALLADEX
             // Now calculate today's numbers
             if ( delta > m_kwpeaktdy ) m_kwpeaktdy = delta;
             if ( delta > m_kwpeakmtd ) m_kwpeakmtd = delta;
-            // Each reading adds delta/3600 to today, the month and the running total. For example,
-            // 3.6 kW adds 0.001.
-            m_kwtdy = m_kwtdy + ((double) delta/3600);
-            m_kwmtd = m_kwmtd + ((double) delta/3600);
-            accum_kw = accum_kw + ((double) delta/3600);
+            // Each reading adds delta times the elapsed seconds over 3600 to today, the month and
+            // the running total. For example, 3.6 kW over 10 seconds adds 0.01.
+            m_kwtdy = m_kwtdy + ((double) delta*myhours/3600);
+            m_kwmtd = m_kwmtd + ((double) delta*myhours/3600);
+            accum_kw = accum_kw + ((double) delta*myhours/3600);
             // The average is the running total over the number of day rollovers seen, including
-            // rollovers restored from the registry.
-            m_kwavg = (double) accum_kw/days;
+            // rollovers restored from the registry; before the first one it is the running total.
+            m_kwavg = (double) accum_kw/Math.Max( days, 1 );
             last_update = DateTime.Now;
         }
         public double kwtdy 

@@ -27,11 +27,12 @@ namespace RALLADEX.Tests
             counters c = Restored();
             c.Add(36000, 10, 120, 25, 0.01, 3600);
             c.Add(99999, 10, 120, 25, 0.01, 3600);
-            Assert.Equal(0.001, c.kwtdy, 9);
+            Assert.Equal(0.01, c.kwtdy, 9);
+            Assert.Equal(0.01, c.kwavg, 9);
 
             c.Add(54000, 20, 120, 12.5, 0.015, 1800);
-            Assert.Equal(0.0015, c.kwtdy, 9);
-            Assert.Equal(0.0015, c.kwmtd, 9);
+            Assert.Equal(0.015, c.kwtdy, 9);
+            Assert.Equal(0.015, c.kwmtd, 9);
             Assert.Equal(3.6, c.kwpeaktdy, 9);
             Assert.Equal(3.6, c.kwpeakmtd, 9);
         }
@@ -43,7 +44,7 @@ namespace RALLADEX.Tests
             c.Add(0, 16777210, 120, 0, 0, 0);
             c.Add(36000, 4, 120, 25, 0.01, 3600);
             Assert.Equal(3.6, c.kwpeaktdy, 9);
-            Assert.Equal(0.001, c.kwtdy, 9);
+            Assert.Equal(0.01, c.kwtdy, 9);
         }
 
         [Fact]
@@ -55,11 +56,11 @@ namespace RALLADEX.Tests
                 .SetValue(c, DateTime.Now.AddMonths(-1).AddDays(-1));
             c.Add(54000, 20, 120, 12.5, 0.015, 1800);
 
-            Assert.Equal(0.0005, c.kwtdy, 9);
-            Assert.Equal(0.0005, c.kwmtd, 9);
+            Assert.Equal(0.005, c.kwtdy, 9);
+            Assert.Equal(0.005, c.kwmtd, 9);
             Assert.Equal(1.8, c.kwpeaktdy, 9);
             Assert.Equal(1.8, c.kwpeakmtd, 9);
-            Assert.Equal(0.0015, c.kwavg, 9);
+            Assert.Equal(0.015, c.kwavg, 9);
         }
 
         [Fact]
@@ -72,9 +73,9 @@ namespace RALLADEX.Tests
             counters back = new counters();
             back.Restore(Channel);
             back.Add(36000, 10, 120, 25, 0.01, 3600);
-            Assert.Equal(0.001, back.kwtdy, 9);
+            Assert.Equal(0.01, back.kwtdy, 9);
             back.Add(72000, 20, 120, 25, 0.02, 3600);
-            Assert.Equal(0.002, back.kwtdy, 9);
+            Assert.Equal(0.02, back.kwtdy, 9);
             Assert.Equal(3.6, back.kwpeakmtd, 9);
         }
     }
