@@ -225,6 +225,7 @@ namespace RALLADEX
             rk.SetValue( "kwpeaktdy", (double) m_kwpeaktdy );
             rk.SetValue( "kwpeakmtd", (double) m_kwpeakmtd );
             rk.SetValue( "days", days );
+            rk.Close();
         }
         /// <summary>
         /// Each value is read and parsed on its own, so one bad or missing entry only logs a
@@ -358,6 +359,7 @@ namespace RALLADEX
             {
                 pl_logger.WriteEntry( DEBUG,"Failed to get days from registry" );
             }
+            rk.Close();
         }
     }
 }
