@@ -560,14 +560,22 @@ namespace RALLADEX
                         continue;
                     }
 
+                    // A reply with fewer than the seven fields published below is skipped, and
+                    // the last reading stays, until the next interval.
+                    if (resp.Split('\t').Length < 7) {
+                        pl_logger.WriteEntry(ERROR, "Short reply from Resident Server.");
+                        Thread.Sleep(m_interval * 1000);
+                        continue;
+                    }
+
                     // Hold the mutex while replacing brul_data and recomputing totals so the
                     // logger never writes a half-updated row.
                     local_data.in_use.WaitOne();
                     counters.brul_data = resp.Split('\t');
 
                     // A reply needs at least 12 tab-separated fields, because index 11 is read.
-                    // Shorter lines still replace brul_data, so the publishing below reads
-                    // whatever fields arrived.
+                    // Lines of 7 to 11 fields still replace brul_data, so the publishing below
+                    // reads whatever fields arrived.
                     if (counters.brul_data.Length > 11) {
                         // Field layout: 0/1 watts, 2/3 kWh totals, 4 line voltage, 5/6 amps, 7/8
                         // per-channel counters, 11 shared value, passed to counters.Add for ch1

@@ -19,7 +19,8 @@ namespace RALLADEX.Tests
     public class running_plugin : IDisposable
     {
         // Fields 0-6 of every reply; 7/8 and 11 are the counters, which grow by one second a reply.
-        // The second reply is short, fields 0-8 only, and polling must go on after it.
+        // The second reply is short, fields 0-8 only, the third is empty, and polling must go on
+        // after both.
         public static readonly string[] Fixed = { "3000", "1200", "12.500", "4.250", "120.5", "24.90", "9.96" };
         public TcpListener monitor = new TcpListener(IPAddress.Loopback, 0);
         public fake_server server = new fake_server();
@@ -96,6 +97,10 @@ namespace RALLADEX.Tests
                             seconds++;
                             string reply = string.Join("\t", Fixed) + "\t" + (3000 * seconds) + "\t" + (1200 * seconds)
                                 + (seconds == 2 ? "" : "\t0\t0\t" + seconds) + "\r\n";
+                            if (seconds == 3)
+                            {
+                                reply = "\r\n";
+                            }
                             stream.Write(Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         }
                         cmd.Length = 0;
