@@ -749,14 +749,21 @@ namespace RALLADEX
                                 counters.total_kwpeaktdy.ToString("#.###") + "," +
                                 counters.total_kwpeakmtd.ToString("#.###")
                                 );
-                            // If the write throws, this release is skipped and the mutex stays
-                            // held, blocking the collector at its next WaitOne.
                             local_data.in_use.ReleaseMutex();
                             sw.Close();
                             fs.Close();
                             pl_logger.WriteEntry(DEBUG, DateTime.Now.ToString() + ": Wrote to datalog.");
                         } catch {
                             pl_logger.WriteEntry(ERROR, "Failed to open " + m_datafile);
+                            // A row that failed after WaitOne still frees the mutex and the file.
+                            // ReleaseMutex throws ApplicationException when the open failed first.
+                            try {
+                                local_data.in_use.ReleaseMutex();
+                            } catch (ApplicationException) {
+                            }
+                            if (fs != null) {
+                                fs.Close();
+                            }
                         }
 
                     } else {
