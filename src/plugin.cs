@@ -459,7 +459,7 @@ namespace RALLADEX
         /// </summary>
         private void DataUpdate()
         {
-            TcpClient brul;
+            TcpClient brul = null;
             System.IO.StreamWriter sw = null;
             System.IO.StreamReader sr = null;
             string resp;
@@ -494,6 +494,9 @@ namespace RALLADEX
                     }
                 } catch (Exception e) {
                     pl_logger.WriteEntry(NOTICE, "Connect: " + e.Message);
+                    if (brul != null) {
+                        brul.Close();
+                    }
                     // Wait 10 s between failed connect attempts so an unreachable monitor is not
                     // hammered.
                     Thread.Sleep(10000);
