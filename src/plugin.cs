@@ -194,6 +194,7 @@ namespace RALLADEX
                 default:
                     break;
             }
+            regEntry.Close();
 
         }
 
@@ -275,6 +276,7 @@ namespace RALLADEX
             pl_logger.WriteEntry("Data Logging is " + m_datalogging.ToString());
 
             m_ip_address = (string)regEntry.GetValue("ip_address", "");
+            regEntry.Close();
             pl_logger.WriteEntry("BrulTech Server IP Address = " + m_ip_address);
 
             // Restore before the threads start so the first Add builds on the saved daily and
@@ -322,6 +324,7 @@ namespace RALLADEX
             } else {
                 regEntry.SetValue("log_enabled", "off");
             }
+            regEntry.Close();
 
             // Set the flags before aborting so a thread that is between checks still sees the
             // shutdown.
@@ -367,6 +370,7 @@ namespace RALLADEX
             regEntry = Registry.LocalMachine;
             regEntry = regEntry.CreateSubKey(@"SOFTWARE\Cinemar\RALLADEX");
             regEntry.SetValue("ip_address", m_ip_address);
+            regEntry.Close();
         }
 
         public string GetIpAddress()
@@ -391,6 +395,7 @@ namespace RALLADEX
             regEntry = Registry.LocalMachine;
             regEntry = regEntry.CreateSubKey(@"SOFTWARE\Cinemar\RALLADEX");
             regEntry.SetValue("dl_interval", m_interval);
+            regEntry.Close();
         }
 
         public string GetNetMetering()
@@ -405,6 +410,7 @@ namespace RALLADEX
             regEntry = Registry.LocalMachine;
             regEntry = regEntry.CreateSubKey(@"SOFTWARE\Cinemar\RALLADEX");
             regEntry.SetValue("generator_channel", m_gen_channel);
+            regEntry.Close();
         }
 
         public void SetDataLogging(string file)
@@ -414,6 +420,7 @@ namespace RALLADEX
             regEntry = Registry.LocalMachine;
             regEntry = regEntry.CreateSubKey(@"SOFTWARE\Cinemar\RALLADEX");
             regEntry.SetValue("data_file", m_datafile);
+            regEntry.Close();
 
         }
 
@@ -438,6 +445,7 @@ namespace RALLADEX
             } else {
                 regEntry.SetValue("data_logging", "off");
             }
+            regEntry.Close();
         }
 
 
