@@ -475,6 +475,7 @@ namespace RALLADEX
             int tmp;
             double tmp2;
             string[] split_addr;
+            string[] fields;
 
             pl_logger.WriteEntry(NOTICE, "Starting variable update thread.");
             // The worker idles until an address is configured through SetIpAddress.
@@ -573,7 +574,8 @@ namespace RALLADEX
 
                     // A reply with fewer than the seven fields published below is skipped, and
                     // the last reading stays, until the next interval.
-                    if (resp.Split('\t').Length < 7) {
+                    fields = resp.Split('\t');
+                    if (fields.Length < 7) {
                         pl_logger.WriteEntry(ERROR, "Short reply from Resident Server.");
                         Thread.Sleep(m_interval * 1000);
                         continue;
@@ -582,7 +584,7 @@ namespace RALLADEX
                     // Hold the mutex while replacing brul_data and recomputing totals so the
                     // logger never writes a half-updated row.
                     local_data.in_use.WaitOne();
-                    counters.brul_data = resp.Split('\t');
+                    counters.brul_data = fields;
 
                     // A reply needs at least 12 tab-separated fields, because index 11 is read.
                     // Lines of 7 to 11 fields still replace brul_data, so the publishing below
