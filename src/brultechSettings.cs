@@ -46,7 +46,7 @@ namespace RALLADEX
         private CheckBox checkBox1;
         private TextBox dataLogFName;
         public string m_ip_address = "";
-        private static uint NOTICE = 2;
+        private static uint NOTICE = pl_logger.IL_NOTICE;
         public plugin brultech_plugin;
 
         public brultechSettings(plugin parent)

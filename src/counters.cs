@@ -18,7 +18,7 @@ namespace RALLADEX
         private double       accum_kwh;
         private double       accum_kw;
         private long        watts;
-        private static uint DEBUG = 3;
+        private static uint DEBUG = pl_logger.IL_DEBUG;
         private double       m_kwtdy;
         private double       m_kwmtd;
         private double       m_kwavg;

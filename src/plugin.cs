@@ -37,9 +37,9 @@ namespace RALLADEX
         /// Log levels passed to pl_logger.WriteEntry; a message is kept only when its level is
         /// within pl_logger.Level.
         /// </summary>
-        static UInt32 ERROR = 0;
-        static UInt32 NOTICE = 2;
-        static UInt32 DEBUG = 3;
+        static UInt32 ERROR = pl_logger.IL_ERROR;
+        static UInt32 NOTICE = pl_logger.IL_NOTICE;
+        static UInt32 DEBUG = pl_logger.IL_DEBUG;
         pl_logger pl_log = new pl_logger();
 
 
@@ -233,7 +233,7 @@ namespace RALLADEX
             //  it will always work...
 
             string s_level;
-            int log_level = 3;
+            int log_level = (int)pl_logger.IL_DEBUG;
 
             Microsoft.Win32.RegistryKey regEntry;
             regEntry = Registry.LocalMachine;
