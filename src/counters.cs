@@ -104,7 +104,7 @@ namespace RALLADEX
         {
             fake_db f;
             double  delta;
-            double  myhours;
+            double  elapsed;
 
             // A repeated seconds reading carries no elapsed time and would make the divisor below
             // zero, so it is ignored without touching any state.
@@ -116,16 +116,16 @@ namespace RALLADEX
             if ( sec < seconds )
             {
                 // Wrap Condition
-                myhours = 16777216 - seconds;
-                myhours += sec;
+                elapsed = 16777216 - seconds;
+                elapsed += sec;
             }
             else
             {
-                myhours = sec - seconds;
+                elapsed = sec - seconds;
             }
             // This is the average kW over the interval: the watt-second change divided by the
             // elapsed count, then by 1000. For example, 36000 watt-seconds over 10 gives 3.6.
-            delta = (double) (ws - watt_secs)/myhours/1000;
+            delta = (double) (ws - watt_secs)/elapsed/1000;
             watt_secs = ws;
             seconds = sec;
             line_voltage = volts;
@@ -160,9 +160,9 @@ namespace RALLADEX
             if ( delta > m_kwpeakmtd ) m_kwpeakmtd = delta;
             // Each reading adds delta times the elapsed seconds over 3600 to today, the month and
             // the running total. For example, 3.6 kW over 10 seconds adds 0.01.
-            m_kwtdy = m_kwtdy + ((double) delta*myhours/3600);
-            m_kwmtd = m_kwmtd + ((double) delta*myhours/3600);
-            accum_kw = accum_kw + ((double) delta*myhours/3600);
+            m_kwtdy = m_kwtdy + ((double) delta*elapsed/3600);
+            m_kwmtd = m_kwmtd + ((double) delta*elapsed/3600);
+            accum_kw = accum_kw + ((double) delta*elapsed/3600);
             // The average is the running total over the number of day rollovers seen, including
             // rollovers restored from the registry; before the first one it is the running total.
             m_kwavg = (double) accum_kw/Math.Max( days, 1 );
