@@ -235,7 +235,7 @@ namespace RALLADEX
         {
 
             RegistryKey rk = Registry.LocalMachine;
-            string  foo;
+            string  value;
 
             // Stamping the current time first means the next Add compares against now, so a
             // restore does not itself count as a day or month rollover.
@@ -244,8 +244,8 @@ namespace RALLADEX
             try
             {
                 // A missing value falls back to "0", which parses to zero.
-                foo = (string) rk.GetValue( "watt_secs", "0" );
-                watt_secs = Int64.Parse( foo );
+                value = (string) rk.GetValue( "watt_secs", "0" );
+                watt_secs = Int64.Parse( value );
             }
             catch
             {
@@ -253,8 +253,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "seconds", "0" );
-                seconds = Int64.Parse( foo );
+                value = (string) rk.GetValue( "seconds", "0" );
+                seconds = Int64.Parse( value );
             }
             catch
             {
@@ -262,8 +262,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "line_voltage", "0" );
-                line_voltage = Double.Parse( foo );
+                value = (string) rk.GetValue( "line_voltage", "0" );
+                line_voltage = Double.Parse( value );
             }
             catch
             {
@@ -271,8 +271,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "amps", "0" );
-                amps = Double.Parse( foo );
+                value = (string) rk.GetValue( "amps", "0" );
+                amps = Double.Parse( value );
             }
             catch
             {
@@ -280,8 +280,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "accum_kwh", "0" );
-                accum_kwh = Double.Parse( foo );
+                value = (string) rk.GetValue( "accum_kwh", "0" );
+                accum_kwh = Double.Parse( value );
             }
             catch
             {
@@ -289,8 +289,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "accum_kw", "0" );
-                accum_kw = Double.Parse( foo );
+                value = (string) rk.GetValue( "accum_kw", "0" );
+                accum_kw = Double.Parse( value );
             }
             catch
             {
@@ -298,8 +298,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "watts", "0" );
-                watts = Int64.Parse( foo );
+                value = (string) rk.GetValue( "watts", "0" );
+                watts = Int64.Parse( value );
             }
             catch
             {
@@ -307,8 +307,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "kwtdy", "0" );
-                m_kwtdy = Double.Parse( foo );
+                value = (string) rk.GetValue( "kwtdy", "0" );
+                m_kwtdy = Double.Parse( value );
             }
             catch
             {
@@ -316,8 +316,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "kwmtd", "0" );
-                m_kwmtd = Double.Parse( foo );
+                value = (string) rk.GetValue( "kwmtd", "0" );
+                m_kwmtd = Double.Parse( value );
             }
             catch
             {
@@ -325,8 +325,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "kwavg", "0" );
-                m_kwavg = Double.Parse( foo );
+                value = (string) rk.GetValue( "kwavg", "0" );
+                m_kwavg = Double.Parse( value );
             }
             catch
             {
@@ -334,8 +334,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "kwpeaktdy", "0" );
-                m_kwpeaktdy = Double.Parse( foo );
+                value = (string) rk.GetValue( "kwpeaktdy", "0" );
+                m_kwpeaktdy = Double.Parse( value );
             }
             catch
             {
@@ -343,8 +343,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "kwpeakmtd", "0" );
-                m_kwpeakmtd = Double.Parse( foo );
+                value = (string) rk.GetValue( "kwpeakmtd", "0" );
+                m_kwpeakmtd = Double.Parse( value );
             }
             catch
             {
@@ -352,8 +352,8 @@ namespace RALLADEX
             }
             try
             {
-                foo = (string) rk.GetValue( "days", "0" );
-                days = Int64.Parse( foo );
+                value = (string) rk.GetValue( "days", "0" );
+                days = Int64.Parse( value );
             }
             catch
             {
