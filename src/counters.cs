@@ -125,7 +125,7 @@ namespace RALLADEX
             }
             // This is the average kW over the interval: the watt-second change divided by the
             // elapsed count, then by 1000. For example, 36000 watt-seconds over 10 gives 3.6.
-            delta = (double) (ws - watt_secs)/elapsed/1000;
+            delta = (ws - watt_secs)/elapsed/1000;
             watt_secs = ws;
             seconds = sec;
             line_voltage = volts;
@@ -160,12 +160,12 @@ namespace RALLADEX
             if ( delta > m_kwpeakmtd ) m_kwpeakmtd = delta;
             // Each reading adds delta times the elapsed seconds over 3600 to today, the month and
             // the running total. For example, 3.6 kW over 10 seconds adds 0.01.
-            m_kwtdy = m_kwtdy + ((double) delta*elapsed/3600);
-            m_kwmtd = m_kwmtd + ((double) delta*elapsed/3600);
-            accum_kw = accum_kw + ((double) delta*elapsed/3600);
+            m_kwtdy = m_kwtdy + (delta*elapsed/3600);
+            m_kwmtd = m_kwmtd + (delta*elapsed/3600);
+            accum_kw = accum_kw + (delta*elapsed/3600);
             // The average is the running total over the number of day rollovers seen, including
             // rollovers restored from the registry; before the first one it is the running total.
-            m_kwavg = (double) accum_kw/Math.Max( days, 1 );
+            m_kwavg = accum_kw/Math.Max( days, 1 );
             last_update = DateTime.Now;
         }
         public double kwtdy 
@@ -214,16 +214,16 @@ namespace RALLADEX
             rk = rk.CreateSubKey( reg );
             rk.SetValue( "watt_secs", watt_secs );
             rk.SetValue( "seconds", seconds );
-            rk.SetValue( "line_voltage", (double) line_voltage );
-            rk.SetValue( "amps", (double) amps );
-            rk.SetValue( "accum_kwh", (double) accum_kwh );
-            rk.SetValue( "accum_kw", (double) accum_kw );
+            rk.SetValue( "line_voltage", line_voltage );
+            rk.SetValue( "amps", amps );
+            rk.SetValue( "accum_kwh", accum_kwh );
+            rk.SetValue( "accum_kw", accum_kw );
             rk.SetValue( "watts", watts );
-            rk.SetValue( "kwtdy", (double) m_kwtdy );
-            rk.SetValue( "kwmtd", (double) m_kwmtd );
-            rk.SetValue( "kwavg", (double) m_kwavg );
-            rk.SetValue( "kwpeaktdy", (double) m_kwpeaktdy );
-            rk.SetValue( "kwpeakmtd", (double) m_kwpeakmtd );
+            rk.SetValue( "kwtdy", m_kwtdy );
+            rk.SetValue( "kwmtd", m_kwmtd );
+            rk.SetValue( "kwavg", m_kwavg );
+            rk.SetValue( "kwpeaktdy", m_kwpeaktdy );
+            rk.SetValue( "kwpeakmtd", m_kwpeakmtd );
             rk.SetValue( "days", days );
             rk.Close();
         }
