@@ -61,7 +61,7 @@ namespace RALLADEX
         /// </summary>
         static counters ch1_counts = new counters();
         static counters ch2_counts = new counters();
-        static local_data counters = new local_data();
+        static local_data latest = new local_data();
 
 
         /// <summary>
@@ -584,72 +584,72 @@ namespace RALLADEX
                     // Hold the mutex while replacing brul_data and recomputing totals so the
                     // logger never writes a half-updated row.
                     local_data.in_use.WaitOne();
-                    counters.brul_data = fields;
+                    latest.brul_data = fields;
 
                     // A reply needs at least 12 tab-separated fields, because index 11 is read.
                     // Lines of 7 to 11 fields still replace brul_data, so the publishing below
                     // reads whatever fields arrived.
-                    if (counters.brul_data.Length > 11) {
+                    if (latest.brul_data.Length > 11) {
                         // Field layout: 0/1 watts, 2/3 kWh totals, 4 line voltage, 5/6 amps, 7/8
                         // per-channel counters, 11 shared value, passed to counters.Add for ch1
                         // and ch2.
-                        ch1_counts.Add(long.Parse(counters.brul_data[7]), long.Parse(counters.brul_data[11]),
-                            double.Parse(counters.brul_data[4]), double.Parse(counters.brul_data[5]),
-                            double.Parse(counters.brul_data[2]),
-                            long.Parse(counters.brul_data[0]));
-                        ch2_counts.Add(long.Parse(counters.brul_data[8]), long.Parse(counters.brul_data[11]),
-                            double.Parse(counters.brul_data[4]), double.Parse(counters.brul_data[6]),
-                            double.Parse(counters.brul_data[3]),
-                            long.Parse(counters.brul_data[1]));
+                        ch1_counts.Add(long.Parse(latest.brul_data[7]), long.Parse(latest.brul_data[11]),
+                            double.Parse(latest.brul_data[4]), double.Parse(latest.brul_data[5]),
+                            double.Parse(latest.brul_data[2]),
+                            long.Parse(latest.brul_data[0]));
+                        ch2_counts.Add(long.Parse(latest.brul_data[8]), long.Parse(latest.brul_data[11]),
+                            double.Parse(latest.brul_data[4]), double.Parse(latest.brul_data[6]),
+                            double.Parse(latest.brul_data[3]),
+                            long.Parse(latest.brul_data[1]));
 
                         // Net equals consumption minus the generator channel. Example: ch1 3000 W
                         // and ch2 generating 1200 W give net 1800 W.
                         if (m_gen_channel == "ch2") {
-                            counters.net_kwtdy = ch1_counts.kwtdy - ch2_counts.kwtdy;
-                            counters.net_kwmtd = ch1_counts.kwmtd - ch2_counts.kwmtd;
-                            counters.net_kwavg = ch1_counts.kwavg - ch2_counts.kwavg;
-                            counters.net_watts = int.Parse(counters.brul_data[0]) - int.Parse(counters.brul_data[1]);
+                            latest.net_kwtdy = ch1_counts.kwtdy - ch2_counts.kwtdy;
+                            latest.net_kwmtd = ch1_counts.kwmtd - ch2_counts.kwmtd;
+                            latest.net_kwavg = ch1_counts.kwavg - ch2_counts.kwavg;
+                            latest.net_watts = int.Parse(latest.brul_data[0]) - int.Parse(latest.brul_data[1]);
                         } else {
-                            counters.net_kwtdy = ch2_counts.kwtdy - ch1_counts.kwtdy;
-                            counters.net_kwmtd = ch2_counts.kwmtd - ch1_counts.kwmtd;
-                            counters.net_kwavg = ch2_counts.kwavg - ch1_counts.kwavg;
-                            counters.net_watts = int.Parse(counters.brul_data[1]) - int.Parse(counters.brul_data[0]);
+                            latest.net_kwtdy = ch2_counts.kwtdy - ch1_counts.kwtdy;
+                            latest.net_kwmtd = ch2_counts.kwmtd - ch1_counts.kwmtd;
+                            latest.net_kwavg = ch2_counts.kwavg - ch1_counts.kwavg;
+                            latest.net_watts = int.Parse(latest.brul_data[1]) - int.Parse(latest.brul_data[0]);
                         }
 
-                        counters.total_kwtdy = ch1_counts.kwtdy + ch2_counts.kwtdy;
-                        counters.total_kwmtd = ch1_counts.kwmtd + ch2_counts.kwmtd;
-                        counters.total_kwavg = ch1_counts.kwavg + ch2_counts.kwavg;
-                        counters.total_kwpeaktdy = ch1_counts.kwpeaktdy + ch2_counts.kwpeaktdy;
-                        counters.total_kwpeakmtd = ch1_counts.kwpeakmtd + ch2_counts.kwpeakmtd;
+                        latest.total_kwtdy = ch1_counts.kwtdy + ch2_counts.kwtdy;
+                        latest.total_kwmtd = ch1_counts.kwmtd + ch2_counts.kwmtd;
+                        latest.total_kwavg = ch1_counts.kwavg + ch2_counts.kwavg;
+                        latest.total_kwpeaktdy = ch1_counts.kwpeaktdy + ch2_counts.kwpeaktdy;
+                        latest.total_kwpeakmtd = ch1_counts.kwpeakmtd + ch2_counts.kwpeakmtd;
 
                     }
 
                     local_data.in_use.ReleaseMutex();
 
                     str = "ralladex_";
-                    SetVariable(str + "ch1_power", counters.brul_data[0]);
-                    SetVariable(str + "ch2_power", counters.brul_data[1]);
-                    SetVariable(str + "ch1_total_kwh", counters.brul_data[2]);
-                    SetVariable(str + "ch2_total_kwh", counters.brul_data[3]);
-                    SetVariable(str + "line_voltage", counters.brul_data[4]);
-                    SetVariable(str + "ch1_amps", counters.brul_data[5]);
-                    SetVariable(str + "ch2_amps", counters.brul_data[6]);
+                    SetVariable(str + "ch1_power", latest.brul_data[0]);
+                    SetVariable(str + "ch2_power", latest.brul_data[1]);
+                    SetVariable(str + "ch1_total_kwh", latest.brul_data[2]);
+                    SetVariable(str + "ch2_total_kwh", latest.brul_data[3]);
+                    SetVariable(str + "line_voltage", latest.brul_data[4]);
+                    SetVariable(str + "ch1_amps", latest.brul_data[5]);
+                    SetVariable(str + "ch2_amps", latest.brul_data[6]);
                     SetVariable(str + "updated", DateTime.Now.ToString());
                     SetVariable(str + "ts", DateTime.Now.Ticks.ToString());
                     // push the computed values to MLServer
-                    tmp = int.Parse(counters.brul_data[0]) + int.Parse(counters.brul_data[1]);
+                    tmp = int.Parse(latest.brul_data[0]) + int.Parse(latest.brul_data[1]);
                     SetVariable(str + "total_power", tmp.ToString());
-                    tmp2 = double.Parse(counters.brul_data[2]) + double.Parse(counters.brul_data[3]);
+                    tmp2 = double.Parse(latest.brul_data[2]) + double.Parse(latest.brul_data[3]);
                     // "#.###" keeps up to three decimals and drops trailing zeros; 0 prints as an
                     // empty string.
                     SetVariable(str + "total_kwh", tmp2.ToString("#.###"));
-                    tmp2 = double.Parse(counters.brul_data[5]) + double.Parse(counters.brul_data[6]);
+                    tmp2 = double.Parse(latest.brul_data[5]) + double.Parse(latest.brul_data[6]);
                     SetVariable(str + "total_amps", tmp2.ToString("#.###"));
-                    tmp2 = double.Parse(counters.brul_data[0]) / 1000;
+                    tmp2 = double.Parse(latest.brul_data[0]) / 1000;
                     SetVariable(str + "ch1_power_kw", tmp2.ToString("#.###"));
-                    tmp2 = double.Parse(counters.brul_data[1]) / 1000;
+                    tmp2 = double.Parse(latest.brul_data[1]) / 1000;
                     SetVariable(str + "ch2_power_kw", tmp2.ToString("#.###"));
-                    tmp2 = (double.Parse(counters.brul_data[0]) + double.Parse(counters.brul_data[1])) / 1000;
+                    tmp2 = (double.Parse(latest.brul_data[0]) + double.Parse(latest.brul_data[1])) / 1000;
                     SetVariable(str + "total_power_kw", tmp2.ToString("#.###"));
                     SetVariable(str + "ch1_kwtdy", ch1_counts.kwtdy.ToString("#.###"));
                     SetVariable(str + "ch1_kwmtd", ch1_counts.kwmtd.ToString("#.###"));
@@ -661,20 +661,20 @@ namespace RALLADEX
                     SetVariable(str + "ch2_kwavg", ch2_counts.kwavg.ToString("#.###"));
                     SetVariable(str + "ch2_kwpeaktdy", ch2_counts.kwpeaktdy.ToString("#.###"));
                     SetVariable(str + "ch2_kwpeakmtd", ch2_counts.kwpeakmtd.ToString("#.###"));
-                    SetVariable(str + "net_kwtdy", counters.net_kwtdy.ToString("#.###"));
-                    SetVariable(str + "net_kwmtd", counters.net_kwmtd.ToString("#.###"));
-                    SetVariable(str + "net_kwavg", counters.net_kwavg.ToString("#.###"));
-                    SetVariable(str + "net_power", counters.net_watts.ToString());
+                    SetVariable(str + "net_kwtdy", latest.net_kwtdy.ToString("#.###"));
+                    SetVariable(str + "net_kwmtd", latest.net_kwmtd.ToString("#.###"));
+                    SetVariable(str + "net_kwavg", latest.net_kwavg.ToString("#.###"));
+                    SetVariable(str + "net_power", latest.net_watts.ToString());
                     // Divide by 1000.0 rather than 1000 to keep the fraction of the integer watts:
                     // 1850 becomes 1.85.
-                    tmp2 = counters.net_watts / 1000.0;
+                    tmp2 = latest.net_watts / 1000.0;
                     SetVariable(str + "net_power_kw", tmp2.ToString("#.###"));
 
-                    SetVariable(str + "total_kwtdy", counters.total_kwtdy.ToString("#.###"));
-                    SetVariable(str + "total_kwmtd", counters.total_kwmtd.ToString("#.###"));
-                    SetVariable(str + "total_kwavg", counters.total_kwavg.ToString("#.###"));
-                    SetVariable(str + "total_kwpeaktdy", counters.total_kwpeaktdy.ToString("#.###"));
-                    SetVariable(str + "total_kwpeakmtd", counters.total_kwpeakmtd.ToString("#.###"));
+                    SetVariable(str + "total_kwtdy", latest.total_kwtdy.ToString("#.###"));
+                    SetVariable(str + "total_kwmtd", latest.total_kwmtd.ToString("#.###"));
+                    SetVariable(str + "total_kwavg", latest.total_kwavg.ToString("#.###"));
+                    SetVariable(str + "total_kwpeaktdy", latest.total_kwpeaktdy.ToString("#.###"));
+                    SetVariable(str + "total_kwpeakmtd", latest.total_kwpeakmtd.ToString("#.###"));
 
 
                     // wait for interval time
@@ -735,13 +735,13 @@ namespace RALLADEX
                             // Column order is timestamp, the seven raw fields, then ch1, ch2, net
                             // and total counters; readers of the CSV depend on it.
                             sw.WriteLine(DateTime.Now.ToString() + "," +
-                                counters.brul_data[0] + "," +
-                                counters.brul_data[1] + "," +
-                                counters.brul_data[2] + "," +
-                                counters.brul_data[3] + "," +
-                                counters.brul_data[4] + "," +
-                                counters.brul_data[5] + "," +
-                                counters.brul_data[6] + "," +
+                                latest.brul_data[0] + "," +
+                                latest.brul_data[1] + "," +
+                                latest.brul_data[2] + "," +
+                                latest.brul_data[3] + "," +
+                                latest.brul_data[4] + "," +
+                                latest.brul_data[5] + "," +
+                                latest.brul_data[6] + "," +
                                 ch1_counts.kwtdy.ToString("#.###") + "," +
                                 ch1_counts.kwmtd.ToString("#.###") + "," +
                                 ch1_counts.kwavg.ToString("#.###") + "," +
@@ -752,15 +752,15 @@ namespace RALLADEX
                                 ch2_counts.kwavg.ToString("#.###") + "," +
                                 ch2_counts.kwpeaktdy.ToString("#.###") + "," +
                                 ch2_counts.kwpeakmtd.ToString("#.###") + "," +
-                                counters.net_kwtdy.ToString("#.###") + "," +
-                                counters.net_kwmtd.ToString("#.###") + "," +
-                                counters.net_kwavg.ToString("#.###") + "," +
-                                counters.net_watts.ToString() + "," +
-                                counters.total_kwtdy.ToString("#.###") + "," +
-                                counters.total_kwmtd.ToString("#.###") + "," +
-                                counters.total_kwavg.ToString("#.###") + "," +
-                                counters.total_kwpeaktdy.ToString("#.###") + "," +
-                                counters.total_kwpeakmtd.ToString("#.###")
+                                latest.net_kwtdy.ToString("#.###") + "," +
+                                latest.net_kwmtd.ToString("#.###") + "," +
+                                latest.net_kwavg.ToString("#.###") + "," +
+                                latest.net_watts.ToString() + "," +
+                                latest.total_kwtdy.ToString("#.###") + "," +
+                                latest.total_kwmtd.ToString("#.###") + "," +
+                                latest.total_kwavg.ToString("#.###") + "," +
+                                latest.total_kwpeaktdy.ToString("#.###") + "," +
+                                latest.total_kwpeakmtd.ToString("#.###")
                                 );
                             local_data.in_use.ReleaseMutex();
                             sw.Close();
