@@ -457,9 +457,7 @@ namespace RALLADEX
         /// </summary>
         private long brultech_control(String id, String control, String action)
         {
-            long ret_val = 0;
-
-            return ret_val;
+            return 0;
         }
 
         /// <summary>
@@ -816,15 +814,12 @@ namespace RALLADEX
         {
             Type t = mlServer.GetType();
             object[] parameters = new object [1];
-            string ret_val;
 
             parameters[0] = var_name;
 
             // The server is late-bound, so its methods are called through reflection; a missing
             // method or a wrong argument type shows up only at run time.
-            ret_val = (string)t.InvokeMember("getVariable", System.Reflection.BindingFlags.InvokeMethod, null, mlServer, parameters);
-
-            return ret_val;
+            return (string)t.InvokeMember("getVariable", System.Reflection.BindingFlags.InvokeMethod, null, mlServer, parameters);
         }
 
         /// <summary>
@@ -838,7 +833,7 @@ namespace RALLADEX
             parameters[0] = var_name;
             parameters[1] = value;
 
-            string ret_val = (string)t.InvokeMember("setVariable", System.Reflection.BindingFlags.InvokeMethod, null, mlServer, parameters);
+            t.InvokeMember("setVariable", System.Reflection.BindingFlags.InvokeMethod, null, mlServer, parameters);
         }
 
         /// <summary>
@@ -851,7 +846,7 @@ namespace RALLADEX
 
             parameters[0] = var_name;
 
-            string ret_val = (string)t.InvokeMember("deleteVariable", System.Reflection.BindingFlags.InvokeMethod, null, mlServer, parameters);
+            t.InvokeMember("deleteVariable", System.Reflection.BindingFlags.InvokeMethod, null, mlServer, parameters);
         }
     }
 }
