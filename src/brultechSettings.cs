@@ -303,8 +303,7 @@ namespace RALLADEX
             this.radioButton1.UseVisualStyleBackColor = true;
             this.radioButton1.CheckedChanged += new EventHandler(this.radioButton1_CheckedChanged);
             this.intervalCB.FormattingEnabled = true;
-            object[] items = new object[] { "1 second", "2 seconds", "5 seconds", "10 seconds", "15 seconds", "30 seconds", "45 seconds", "60 seconds", "120 seconds" };
-            this.intervalCB.Items.AddRange(items);
+            this.intervalCB.Items.AddRange(new object[] { "1 second", "2 seconds", "5 seconds", "10 seconds", "15 seconds", "30 seconds", "45 seconds", "60 seconds", "120 seconds" });
             this.intervalCB.Location = new Point(0x6c, 0xc1);
             this.intervalCB.Name = "intervalCB";
             this.intervalCB.Size = new Size(0x5e, 0x15);
@@ -397,8 +396,7 @@ namespace RALLADEX
             this.label7.TabIndex = 0x2c;
             this.label7.Text = "Log Level";
             this.LevelcomboBox.FormattingEnabled = true;
-            object[] objArray2 = new object[] { "Error", "Warning", "Notice", "Debug" };
-            this.LevelcomboBox.Items.AddRange(objArray2);
+            this.LevelcomboBox.Items.AddRange(new object[] { "Error", "Warning", "Notice", "Debug" });
             this.LevelcomboBox.Location = new Point(0xeb, 0x170);
             this.LevelcomboBox.Name = "LevelcomboBox";
             this.LevelcomboBox.Size = new Size(0x79, 0x15);
@@ -552,10 +550,9 @@ namespace RALLADEX
             }
             this.checkBox1.Checked = this.brultech_plugin.GetDataLogEnable();
             this.dataLogFName.Text = this.brultech_plugin.GetDataLogFName();
-            string str = this.brultech_plugin.GetNetMetering();
             // "ch1" checks the "Channel 2 - Channel 1" button. Any other value, including empty or
             // unknown ones, checks "Channel 1 - Channel 2".
-            if (str == "ch1")
+            if (this.brultech_plugin.GetNetMetering() == "ch1")
             {
                 // Setting Checked here raises the radio buttons' CheckedChanged handlers, which
                 // call SetNetMetering while the stored value is being read back.
@@ -712,7 +709,7 @@ namespace RALLADEX
                     break;
 
                 case 6:
-                    this.brultech_plugin.SetInterval(0x2d);
+                    this.brultech_plugin.SetInterval(45);
                     break;
 
                 case 7:
