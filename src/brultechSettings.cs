@@ -484,9 +484,9 @@ namespace RALLADEX
             this.m_ip_address = this.brultech_plugin.GetIpAddress();
             if (this.m_ip_address.Contains(":"))
             {
-                string[] strArray = this.m_ip_address.Split(new char[] { ':' });
-                this.IPAddressTB.Text = strArray[0];
-                this.PortNumTB.Text = strArray[1];
+                string[] addressParts = this.m_ip_address.Split(new char[] { ':' });
+                this.IPAddressTB.Text = addressParts[0];
+                this.PortNumTB.Text = addressParts[1];
             }
             else
             {
@@ -583,12 +583,12 @@ namespace RALLADEX
             }
             // The stored log is split on '\r' only, so any '\n' stays at the start of each line.
             // Empty pieces are skipped.
-            string[] strArray = pl_logger.ToString().Split(new char[] { '\r' });
-            foreach (string str in strArray)
+            string[] lines = pl_logger.ToString().Split(new char[] { '\r' });
+            foreach (string line in lines)
             {
-                if (str != "")
+                if (line != "")
                 {
-                    this.LogLB.Items.Add(str);
+                    this.LogLB.Items.Add(line);
                 }
             }
             // The log callback and status handler are registered on every Load. Hide() on Close
@@ -618,8 +618,8 @@ namespace RALLADEX
                 // This is the number of rows that fit in the list. Setting TopIndex to count minus
                 // visible rows keeps the newest entry at the bottom. Example: height 351 / item
                 // height 13 = 27 rows, so with 100 items the top row shown is 73.
-                int num = this.LogLB.Height / this.LogLB.ItemHeight;
-                this.LogLB.TopIndex = this.LogLB.Items.Count - num;
+                int visibleRows = this.LogLB.Height / this.LogLB.ItemHeight;
+                this.LogLB.TopIndex = this.LogLB.Items.Count - visibleRows;
             }
         }
 
@@ -747,35 +747,35 @@ namespace RALLADEX
             /// </summary>
             public int Compare(object x, object y)
             {
-                ListViewItem item = (ListViewItem) x;
-                ListViewItem item2 = (ListViewItem) y;
+                ListViewItem itemX = (ListViewItem) x;
+                ListViewItem itemY = (ListViewItem) y;
                 if (this.Numeric)
                 {
-                    decimal num2;
-                    decimal num;
+                    decimal valueX;
+                    decimal valueY;
                     // In numeric mode a value that does not parse counts as 0, so such text sorts
                     // beside real zeros.
                     try
                     {
-                        num = decimal.Parse(item.SubItems[this.Column].Text);
+                        valueX = decimal.Parse(itemX.SubItems[this.Column].Text);
                     }
                     catch
                     {
-                        num = 0M;
+                        valueX = 0M;
                     }
                     try
                     {
-                        num2 = decimal.Parse(item2.SubItems[this.Column].Text);
+                        valueY = decimal.Parse(itemY.SubItems[this.Column].Text);
                     }
                     catch
                     {
-                        num2 = 0M;
+                        valueY = 0M;
                     }
-                    return decimal.Compare(num, num2);
+                    return decimal.Compare(valueX, valueY);
                 }
                 // Non-numeric mode uses culture-sensitive string comparison, so "10" sorts before
                 // "9".
-                return string.Compare(item.SubItems[this.Column].Text, item2.SubItems[this.Column].Text);
+                return string.Compare(itemX.SubItems[this.Column].Text, itemY.SubItems[this.Column].Text);
             }
 
             public int Column
